@@ -12,12 +12,16 @@ namespace HSPI_IxneTec
     /// </summary>
     internal static class PushoverClient
     {
-        private const string ApiMessages  = "https://api.pushover.net/1/messages.json";
-        private const string ApiValidate  = "https://api.pushover.net/1/users/validate.json";
-        private const string ApiSounds    = "https://api.pushover.net/1/sounds.json";
-        private const string ApiGlances   = "https://api.pushover.net/1/glances.json";
-        private const string ApiLimits    = "https://api.pushover.net/1/apps/limits.json";
-        private const string ApiReceipts  = "https://api.pushover.net/1/receipts/";
+        // IXNETEC_PUSHOVER_API points the client at another Pushover API, given as its base address
+        // ending in /1/; unset or empty means the real one. Read once.
+        private static readonly string ApiBase = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("IXNETEC_PUSHOVER_API"))
+            ? "https://api.pushover.net/1/" : Environment.GetEnvironmentVariable("IXNETEC_PUSHOVER_API");
+        private static readonly string ApiMessages  = ApiBase + "messages.json";
+        private static readonly string ApiValidate  = ApiBase + "users/validate.json";
+        private static readonly string ApiSounds    = ApiBase + "sounds.json";
+        private static readonly string ApiGlances   = ApiBase + "glances.json";
+        private static readonly string ApiLimits    = ApiBase + "apps/limits.json";
+        private static readonly string ApiReceipts  = ApiBase + "receipts/";
 
         // Pushover accepts attachments up to 5120 KB.
         public const int MaxAttachmentBytes = 5 * 1024 * 1024;
@@ -383,7 +387,7 @@ namespace HSPI_IxneTec
             {
                 if (!string.IsNullOrWhiteSpace(appToken))
                 {
-                    string url = "https://api.pushover.net/1/sounds.json?token=" + Uri.EscapeDataString(appToken.Trim());
+                    string url = ApiSounds + "?token=" + Uri.EscapeDataString(appToken.Trim());
                     string response = GetString(url);
                     JObject root = JObject.Parse(response);
                     JObject sounds = root["sounds"] as JObject;
