@@ -24,6 +24,7 @@ namespace Pushover.StandIn
             public Dictionary<string, string> Fields = new Dictionary<string, string>();
             public int AttachmentBytes;
             public string AttachmentType = string.Empty;
+            [JsonIgnore] public byte[] Attachment;
             public string Receipt = string.Empty;
         }
 
@@ -241,6 +242,7 @@ namespace Pushover.StandIn
             {
                 ReceivedUtc = Now,
                 Fields = new Dictionary<string, string>(f),
+                Attachment = attachment,
                 AttachmentBytes = attachment == null ? 0 : attachment.Length,
                 AttachmentType = attachment == null ? string.Empty : attachmentType
             };
