@@ -7,6 +7,7 @@ namespace HSPI_IxneTec
     // What keeps capture browsers from outliving their captures.
     public class ProcessTreeTests
     {
+        // The shell stays (it does not exec its last command), so its command line keeps the name.
         private static Process Start(string script, string name)
         {
             return Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + script + "\" " + name) { UseShellExecute = false, RedirectStandardOutput = true });
@@ -37,8 +38,8 @@ namespace HSPI_IxneTec
 
             string held = Path.Combine(Path.GetTempPath(), "ccpush-cdp-held0000");
             ProcessTree.Hold(held);
-            Process kept = Start("sleep 62", "--user-data-dir=" + held);
-            Process orphan = Start("sleep 63", "--user-data-dir=" + Path.Combine(Path.GetTempPath(), "ccpush-cdp-orphan000"));
+            Process kept = Start("sleep 62; true", "--user-data-dir=" + held);
+            Process orphan = Start("sleep 63; true", "--user-data-dir=" + Path.Combine(Path.GetTempPath(), "ccpush-cdp-orphan000"));
             try
             {
                 ProcessTree.SweepOrphans();
