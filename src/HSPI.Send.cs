@@ -149,7 +149,7 @@ namespace HSPI_IxneTec
             {
                 EmergencyWatcher watcher = _watcher;
                 if (watcher == null) Log("Emergency receipt " + receipt + " is not followed: Emergency acknowledgement is switched off.");
-                else watcher.Track(receipt, title, req.EventRef, new HsTokenHost(HomeSeerSystem).EventName(req.EventRef), req.AckEvent, req.ExpireEvent);
+                else watcher.Track(receipt, title, req.EventRef, host.EventName(req.EventRef), req.AckEvent, req.ExpireEvent);
             }
             return ok;
         }

@@ -34,7 +34,7 @@ namespace HomeSeer.PluginSdk
 
         internal class EventRecord
         {
-            public int Ref;
+            public int Ref { get; set; }
             public string Name = string.Empty;
             public string Group = string.Empty;
             public DateTime LastRun;
