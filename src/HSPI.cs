@@ -23,8 +23,6 @@ namespace HSPI_IxneTec
         // The live configuration. A save replaces it whole, so readers take the reference once.
         private volatile PluginConfig _config = new PluginConfig();
 
-        internal PluginConfig Config => _config;
-
         // What an event action hands over to be sent.
         internal class ActionRequest
         {

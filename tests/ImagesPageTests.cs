@@ -48,7 +48,7 @@ namespace HSPI_IxneTec
                     membership = new { red = new string[0], words = new[] { "front" } }
                 });
                 Assert.True((bool)saved["ok"], (string)saved["error"]);
-                Assert.Equal(new[] { "blue", "words" }, world.Plugin.Config.FindGroup("front").SourceIds);
+                Assert.Equal(new[] { "blue", "words" }, JsonConvert.DeserializeObject<PluginConfig>(File.ReadAllText(World.ConfigPath(world.Folder))).FindGroup("front").SourceIds);
 
                 JObject poll = Finished(world, world.Post("images.html", new { cmd = "testSource", id = "Words" }));
                 Assert.False((bool)poll["result"]["ok"]);

@@ -27,6 +27,12 @@ namespace HSPI_IxneTec
             }, 5);
         }
 
+        private static bool Shows(Process p, string part)
+        {
+            try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(part); }
+            catch { return false; }
+        }
+
         [Fact]
         public void TheTreeIsKilledAndOnlyUnheldOrphansAreSwept()
         {
@@ -42,6 +48,8 @@ namespace HSPI_IxneTec
             Process orphan = Start("sleep 63; true", "--user-data-dir=" + Path.Combine(Path.GetTempPath(), "ccpush-cdp-orphan000"));
             try
             {
+                // Until the shell has started, its command line is still the test's own.
+                Assert.True(World.Eventually(() => Shows(kept, held) && Shows(orphan, "ccpush-cdp-orphan000"), 5));
                 ProcessTree.SweepOrphans();
                 Assert.True(Ended(orphan.Id));
                 Assert.False(kept.HasExited);
