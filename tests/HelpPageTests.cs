@@ -25,6 +25,9 @@ namespace HSPI_IxneTec
                 Assert.Equal(MessageTokens.Reference().Count, rows.Count);
                 Assert.Equal("Locked", Sample(rows, "%dev:REF%"));
                 Assert.Equal(Environment.MachineName, Sample(rows, "%host%"));
+                Assert.Matches(@"\d:\d\d:\d\d", Sample(rows, "%timesec%"));
+                Assert.NotEqual(Sample(rows, "%date%"), Sample(rows, "%longdate%"));
+                Assert.DoesNotMatch("AM|PM", Sample(rows, "%time24%"));
             }
         }
 
