@@ -76,24 +76,25 @@ namespace HSPI_IxneTec
                     if (skip) continue;
 
                     string name = (host.DeviceName(devRef) ?? string.Empty).Trim();
-                    // The name minus its prefix is preferred, and the address tail is the
-                    // fallback. "Blue Iris: Front Door" gives "Front Door"; a plain name with
+                    // The address tail is the camera's short name, the bit /image/ takes.
+                    string shortName = addr.Substring(AddrPrefix.Length).Trim();
+                    // For the label the name minus its prefix is preferred, and the short name is
+                    // the fallback. "Blue Iris: Front Door" gives "Front Door"; a plain name with
                     // address "CCBI:Drive" gives "Drive".
                     string label = name.StartsWith(NamePrefix, StringComparison.OrdinalIgnoreCase)
                         ? name.Substring(NamePrefix.Length).Trim()
-                        : addr.Substring(AddrPrefix.Length).Trim();
-                    // A device whose label comes out empty has nothing to put after /image/, so it
-                    // is dropped.
-                    if (label.Length == 0) continue;
+                        : shortName;
+                    // A device whose short name or label comes out empty has nothing to put after
+                    // /image/ or to show, so it is dropped.
+                    if (shortName.Length == 0 || label.Length == 0) continue;
 
-                    // ShortName and Label hold the same text. Url stays empty when no server
-                    // address is known.
+                    // Url stays empty when no server address is known.
                     r.Cameras.Add(new Camera
                     {
-                        ShortName = label,
+                        ShortName = shortName,
                         Label = label,
                         DeviceRef = devRef,
-                        Url = r.BaseUrl.Length > 0 ? r.BaseUrl + "/image/" + label : string.Empty
+                        Url = SnapshotUrl(r.BaseUrl, shortName)
                     });
                 }
 

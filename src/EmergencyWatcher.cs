@@ -49,7 +49,7 @@ namespace HSPI_IxneTec
         {
             // A blank receipt is ignored, and any emergency already being followed carries on.
             if (string.IsNullOrWhiteSpace(receipt)) return;
-            bool hadPrevious = false;
+            EmergencyTracker previous = null, current;
             lock (_lock)
             {
                 // Only one emergency is followed at a time. An unfinished one is marked cancelled
@@ -57,7 +57,7 @@ namespace HSPI_IxneTec
                 if (_current != null && !_current.Finished)
                 {
                     _current.Cancel();
-                    hadPrevious = true;
+                    previous = _current;
                     _log("Emergency superseded by a newer one.");
                 }
                 int intervalSeconds;
@@ -69,11 +69,12 @@ namespace HSPI_IxneTec
                                  SourceEventName = sourceEventName ?? string.Empty,
                                  AckEvent = ackEvent ?? string.Empty,
                                  ExpireEvent = expireEvent ?? string.Empty };
+                current = _current;
             }
             // Publishing happens outside the lock. Cancelled goes first so the device ends up
             // showing Waiting for the new alert.
-            if (hadPrevious) Publish(EmergencyState.Cancelled, string.Empty);
-            Publish(EmergencyState.Waiting, string.Empty);
+            if (previous != null) Publish(EmergencyState.Cancelled, string.Empty, previous);
+            Publish(EmergencyState.Waiting, string.Empty, current);
             // If the watch thread is already running, it is kept and picks up the new _current on
             // its next pass.
             Start();
@@ -81,8 +82,9 @@ namespace HSPI_IxneTec
 
         internal void Cancelled()
         {
-            lock (_lock) { if (_current != null) _current.Cancel(); }
-            Publish(EmergencyState.Cancelled, string.Empty);
+            EmergencyTracker t;
+            lock (_lock) { t = _current; if (t != null) t.Cancel(); }
+            Publish(EmergencyState.Cancelled, string.Empty, t);
         }
 
         private void RunFollowUp(EmergencyTracker t, EmergencyState state)
@@ -109,12 +111,15 @@ namespace HSPI_IxneTec
         internal void AcknowledgedHere(string who)
         {
             string receipt = null;
+            EmergencyTracker t;
             lock (_lock)
             {
                 // The receipt is taken only while the emergency is unfinished, so a finished one
-                // sends no cancel request. The network call below runs outside the lock.
-                if (_current != null && !_current.Finished) receipt = _current.Receipt;
-                if (_current != null) _current.AcknowledgeHere(who, DateTime.UtcNow);
+                // sends no cancel request and runs no follow-up. The network call below runs
+                // outside the lock.
+                t = _current;
+                if (t != null && !t.Finished) receipt = t.Receipt;
+                if (t != null) t.AcknowledgeHere(who, DateTime.UtcNow);
             }
             // An acknowledgement on HomeSeer's side does not reach Pushover, so its retries
             // are cancelled explicitly.
@@ -129,10 +134,8 @@ namespace HSPI_IxneTec
                 catch (Exception ex) { _log("Could not stop the Pushover retries: " + ex.Message); }
             }
             // The device is updated even when no emergency is being tracked.
-            Publish(EmergencyState.Acknowledged, string.IsNullOrEmpty(who) ? "HomeSeer" : who);
-            EmergencyTracker t;
-            lock (_lock) { t = _current; }
-            RunFollowUp(t, EmergencyState.Acknowledged);
+            Publish(EmergencyState.Acknowledged, string.IsNullOrEmpty(who) ? "HomeSeer" : who, t);
+            if (!string.IsNullOrEmpty(receipt)) RunFollowUp(t, EmergencyState.Acknowledged);
         }
 
         internal void Stop()
@@ -182,6 +185,14 @@ namespace HSPI_IxneTec
                         // a normal finish.
                         if (!t.Finished && t.ConsecutiveErrors >= EmergencyTracker.MaxConsecutiveErrors)
                             _log("Gave up asking Pushover about the emergency: " + t.LastError);
+                        // A Track since t was read has put a new emergency in _current, and this
+                        // thread follows it, since Start saw it alive. Otherwise it lets go of
+                        // _thread under the lock, so the next Track starts a new one.
+                        lock (_lock)
+                        {
+                            if (_current != t) continue;
+                            _thread = null;
+                        }
                         return;
                     }
 
@@ -218,16 +229,16 @@ namespace HSPI_IxneTec
                 _log(state == EmergencyState.Acknowledged
                         ? "Emergency acknowledged by " + who + "."
                         : "Emergency expired with no acknowledgement.");
-                Publish(state, who);
+                Publish(state, who, t);
                 RunFollowUp(t, state);
             }
         }
 
-        private void Publish(EmergencyState s, string who)
+        private void Publish(EmergencyState s, string who, EmergencyTracker t)
         {
-            string src = null;
-            // The source event name is read under the lock and passed on with every state change.
-            lock (_lock) { if (_current != null) src = _current.SourceEventName; }
+            // The source event name is that of the alert whose state this is, which a newer alert
+            // may have replaced as _current, and it is passed on with every state change.
+            string src = t != null ? t.SourceEventName : null;
             try { if (_publish != null) _publish(s, who, src); }
             catch (Exception ex) { _log("Emergency device: " + ex.Message); }
         }

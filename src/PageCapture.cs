@@ -381,10 +381,11 @@ namespace HSPI_IxneTec
                 var talk = new System.Text.StringBuilder();
                 // The 6000 check comes before the append, so the text can end one line past it.
                 // Output beyond that is still read and discarded, which keeps both pipes draining.
+                // The two streams arrive on different threads, so each append holds the lock.
                 p.OutputDataReceived += delegate (object s, DataReceivedEventArgs e)
-                { if (e.Data != null && talk.Length < 6000) talk.AppendLine(e.Data); };
+                { lock (talk) { if (e.Data != null && talk.Length < 6000) talk.AppendLine(e.Data); } };
                 p.ErrorDataReceived += delegate (object s, DataReceivedEventArgs e)
-                { if (e.Data != null && talk.Length < 6000) talk.AppendLine(e.Data); };
+                { lock (talk) { if (e.Data != null && talk.Length < 6000) talk.AppendLine(e.Data); } };
                 p.BeginOutputReadLine();
                 p.BeginErrorReadLine();
 
@@ -404,6 +405,9 @@ namespace HSPI_IxneTec
                     int code = -1;
                     // ExitCode can throw, and -1 then stands for unknown.
                     try { code = p.ExitCode; } catch { }
+                    // The timed wait above does not wait for the readers; this one lets them hand
+                    // over the last lines before the text is read.
+                    p.WaitForExit();
                     string chatter = Meaningful(talk.ToString());
                     // If the control connection had something to say, that is the reason given.
                     if (!string.IsNullOrEmpty(cdpError))

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using HomeSeer.PluginSdk.Devices;
 using Pushover.StandIn;
 using Xunit;
@@ -43,6 +44,26 @@ namespace HSPI_IxneTec
                 Assert.True(World.Eventually(() => Shows(world, EmergencyState.Acknowledged)));
                 Assert.Equal(World.Alice + " (tablet)", Feature(world, EmergencyDevice.WhoAddress, EProperty.StatusString));
                 Assert.True(World.Eventually(() => world.LastRun(3) > before));
+
+                // The button pressed after the answer does not run the follow-up again.
+                DateTime ran = world.LastRun(3);
+                world.House.PressButton(world.House.GetFeatureByAddress(EmergencyDevice.StateAddress).Ref, 2);
+                Assert.Equal(ran, world.LastRun(3));
+            }
+        }
+
+        [Fact]
+        public void AReplacedAlertIsCancelledUnderItsOwnSendingEvent()
+        {
+            using (new World(cfg => { }))
+            {
+                var published = new List<string>();
+                var watcher = new EmergencyWatcher(() => World.Token, () => 60,
+                    delegate (EmergencyState state, string who, string sentBy) { lock (published) published.Add(state + " " + sentBy); }, null);
+                watcher.Track("receipt1", "Water leak", 2, "Garage left open", string.Empty, string.Empty);
+                watcher.Track("receipt2", "Door open", 1, "Front door opened", string.Empty, string.Empty);
+                watcher.Stop();
+                Assert.Equal(new[] { "Waiting Garage left open", "Cancelled Garage left open", "Waiting Front door opened" }, published.ToArray());
             }
         }
 

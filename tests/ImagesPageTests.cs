@@ -79,6 +79,7 @@ namespace HSPI_IxneTec
                 Assert.True((bool)scan["installed"]);
                 Assert.True((bool)scan["hasPassword"]);
                 Assert.Equal(new[] { "Driveway", "FrontDoor" }, new[] { (string)scan["cameras"][0]["shortName"], (string)scan["cameras"][1]["shortName"] });
+                Assert.Equal("Front Door", (string)scan["cameras"][1]["label"]);
                 Assert.DoesNotContain("camera-pass", scan.ToString());
 
                 string server = new Uri(World.Pictures.Base).Authority;
