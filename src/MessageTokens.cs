@@ -129,17 +129,17 @@ namespace HSPI_IxneTec
                     catch { val = string.Empty; }
                     return true;
                 case "event":
-                    val = host == null ? string.Empty : Safe(() => host.EventName(eventRef));
+                    val = host == null || eventRef <= 0 ? string.Empty : Safe(() => host.EventName(eventRef));
                     return true;
                 case "eventgroup":
-                    val = host == null ? string.Empty : Safe(() => host.EventGroup(eventRef));
+                    val = host == null || eventRef <= 0 ? string.Empty : Safe(() => host.EventGroup(eventRef));
                     return true;
                 case "eventref":
                     // Only a positive reference is shown, so 0 gives nothing.
                     val = eventRef > 0 ? eventRef.ToString() : string.Empty;
                     return true;
                 case "eventlast":
-                    if (host == null) return true;
+                    if (host == null || eventRef <= 0) return true;
                     var last = SafeDate(() => host.EventLastTriggered(eventRef));
                     // A date in 1900 or earlier, such as DateTime.MinValue, is taken as never
                     // having run and comes out empty.
