@@ -26,7 +26,7 @@ namespace HSPI_IxneTec
             error = string.Empty;
             // Each run gets its own profile folder, so runs never share browser state. The folder
             // is removed in the finally block.
-            string profile = Path.Combine(Path.GetTempPath(), "ccpush-cdp-" + Guid.NewGuid().ToString("N").Substring(0, 10));
+            string profile = Path.Combine(Path.GetTempPath(), TempSweep.Prefix + "cdp-" + Guid.NewGuid().ToString("N").Substring(0, 10));
             // The listener is stopped before the port is returned, leaving it free for the browser
             // to bind.
             int port = FreePort();

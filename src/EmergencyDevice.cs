@@ -101,9 +101,9 @@ namespace HSPI_IxneTec
             // value Set writes, so every state shows its own picture and text.
             foreach (EmergencyState s in Enum.GetValues(typeof(EmergencyState)))
                 state = state.AddGraphic(new StatusGraphic(GraphicFor(s), (double)s, EmergencyTracker.Describe(s)));
-            // The button writes the value 2 to this status feature, the same feature IsStateRef
-            // checks.
-            state = state.AddButton(2, "Acknowledge", new ControlLocation(1, 1, 1));
+            // The button writes Acknowledged's value to this status feature, the same feature
+            // IsStateRef checks.
+            state = state.AddButton((double)EmergencyState.Acknowledged, "Acknowledge", new ControlLocation(1, 1, 1));
             StateRef = _hs.CreateFeatureForDevice(state.PrepareForHs());
 
             var who = FeatureFactory.CreateFeature(_pluginId, devRef)

@@ -431,7 +431,7 @@ namespace HSPI_IxneTec
                     { error = lastErr; return false; }
                     if (jpeg.Length <= MaxAttachmentBytes)
                     {
-                        string p = Path.Combine(Path.GetTempPath(), "ccpush-stitch-" + Guid.NewGuid().ToString("N") + ".jpg");
+                        string p = Path.Combine(Path.GetTempPath(), TempSweep.Prefix + "stitch-" + Guid.NewGuid().ToString("N") + ".jpg");
                         File.WriteAllBytes(p, jpeg);
                         outPath = p;
                         return true;
@@ -591,7 +591,7 @@ namespace HSPI_IxneTec
             {
                 if (data.Length <= MaxAttachmentBytes)
                 {
-                    string p = Path.Combine(Path.GetTempPath(), "ccpush-img-" + Guid.NewGuid().ToString("N") + ".jpg");
+                    string p = Path.Combine(Path.GetTempPath(), TempSweep.Prefix + "img-" + Guid.NewGuid().ToString("N") + ".jpg");
                     File.WriteAllBytes(p, data);
                     outPath = p;
                     return true;

@@ -129,10 +129,10 @@ namespace HSPI_IxneTec
 
         private static bool IsWindows()
         {
-            int p = (int)Environment.OSVersion.Platform;
-            // 4 and 6 are PlatformID.Unix and PlatformID.MacOSX. Every value outside these three
-            // counts as Windows.
-            return p != 4 && p != 6 && p != 128;
+            PlatformID p = Environment.OSVersion.Platform;
+            // 128 is how older Mono reported Unix, before PlatformID had a name for it. Every value
+            // outside these three counts as Windows.
+            return p != PlatformID.Unix && p != PlatformID.MacOSX && (int)p != 128;
         }
 
         /// <summary>
@@ -324,11 +324,11 @@ namespace HSPI_IxneTec
             // Ten hex characters of a fresh GUID, shared by the output folder and the profile so
             // the pair belongs to one capture.
             string tag = Guid.NewGuid().ToString("N").Substring(0, 10);
-            string dir = Path.Combine(Path.GetTempPath(), "ccpush-shot-" + tag);
+            string dir = Path.Combine(Path.GetTempPath(), TempSweep.Prefix + "shot-" + tag);
             string shot = Path.Combine(dir, "page.png");
             // A throwaway profile, created fresh for this capture and removed afterwards,
             // so two captures never share one.
-            string profile = Path.Combine(Path.GetTempPath(), "ccpush-chrome-" + tag);
+            string profile = Path.Combine(Path.GetTempPath(), TempSweep.Prefix + "chrome-" + tag);
             Process p = null;
             try
             {
