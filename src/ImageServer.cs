@@ -81,8 +81,7 @@ namespace HSPI_IxneTec
                 try { client = _listener.AcceptTcpClient(); }
                 catch { if (!_running) break; continue; }
 
-                TcpClient c = client;
-                ThreadPool.QueueUserWorkItem(_ => Handle(c));
+                ThreadPool.QueueUserWorkItem(_ => Handle(client));
             }
         }
 

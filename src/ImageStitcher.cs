@@ -63,7 +63,7 @@ namespace HSPI_IxneTec
             }
         }
 
-        public static string UnavailableReason { get { bool a = Available; return _unavailableReason; } }
+        public static string UnavailableReason { get { return Available ? string.Empty : _unavailableReason; } }
 
         private static Exception Root(Exception ex) { while (ex.InnerException != null) ex = ex.InnerException; return ex; }
 
@@ -154,17 +154,17 @@ namespace HSPI_IxneTec
                     // Some cameras' APIs ignore plain HTTP Basic and only accept the user name and password
                     // as parameters of the request itself. Retry once in that form before giving up.
                     string withCreds;
-                    byte[] data2; string error2;
+                    byte[] withCredsData; string withCredsError;
                     if (allowCredRewrite && !string.IsNullOrEmpty(user) && IsHtml(data) &&
                         TryCredsInUrl(url, user, pass, out withCreds) &&
-                        Fetch(withCreds, user, pass, timeoutMs, allowInsecureCert, out data2, out error2, allowRewrite, false))
-                    { data = data2; return true; }
+                        Fetch(withCreds, user, pass, timeoutMs, allowInsecureCert, out withCredsData, out withCredsError, allowRewrite, false))
+                    { data = withCredsData; return true; }
                     // Retry once without the CDN's format-optimization parts (see TryPlainerUrl).
                     string plainer;
-                    byte[] data3; string error3;
+                    byte[] plainerData; string plainerError;
                     if (allowRewrite && TryPlainerUrl(url, out plainer) &&
-                        Fetch(plainer, user, pass, timeoutMs, allowInsecureCert, out data3, out error3, false, allowCredRewrite))
-                    { data = data3; return true; }
+                        Fetch(plainer, user, pass, timeoutMs, allowInsecureCert, out plainerData, out plainerError, false, allowCredRewrite))
+                    { data = plainerData; return true; }
                     error = bad + ".";
                     data = null;
                     return false;

@@ -283,10 +283,10 @@ namespace HSPI_IxneTec
                 string url = ApiReceipts + Uri.EscapeDataString(receipt.Trim()) + ".json?token=" + Uri.EscapeDataString(appToken.Trim());
                 string response = GetString(url);
                 JObject root = JObject.Parse(response);
-                int? status0 = (int?)root["status"];
+                int? answer = (int?)root["status"];
                 // This method does not fall back to success when parsing fails. A parse failure
                 // throws into the generic catch below.
-                if (status0 != 1)
+                if (answer != 1)
                 {
                     error = ExtractErrors(root);
                     if (string.IsNullOrEmpty(error)) error = "Pushover did not recognise that receipt.";
@@ -294,8 +294,8 @@ namespace HSPI_IxneTec
                 }
                 var r = new Receipt();
                 // Flags arrive as 0/1 integers. A missing field reads as false.
-                r.Acknowledged = (((int?)root["acknowledged"]) ?? 0) == 1;
-                r.Expired = (((int?)root["expired"]) ?? 0) == 1;
+                r.Acknowledged = ((int?)root["acknowledged"] ?? 0) == 1;
+                r.Expired = ((int?)root["expired"] ?? 0) == 1;
                 r.By = (string)root["acknowledged_by"] ?? string.Empty;
                 r.ByDevice = (string)root["acknowledged_by_device"] ?? string.Empty;
                 r.AcknowledgedAt = FromUnix((long?)root["acknowledged_at"]);
@@ -315,7 +315,7 @@ namespace HSPI_IxneTec
             {
                 // Seconds since 1970 UTC, converted to the host's local zone. For example, 86400
                 // is 2 Jan 1970 00:00 UTC. Values too large for DateTime throw and yield null.
-                DateTime utc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds((double)secs.Value);
+                DateTime utc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(secs.Value);
                 return utc.ToLocalTime();
             }
             catch { return null; }
