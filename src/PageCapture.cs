@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading;
 
 namespace HSPI_IxneTec
@@ -25,7 +27,7 @@ namespace HSPI_IxneTec
     {
         // One page at a time. Each capture runs a whole browser, and two at once
         // doubles the memory and the CPU for nothing.
-        private static readonly System.Threading.SemaphoreSlim CaptureGate = new System.Threading.SemaphoreSlim(1, 1);
+        private static readonly SemaphoreSlim CaptureGate = new SemaphoreSlim(1, 1);
 
         // The most a capture may take in all, in milliseconds.
         private const int MaxCaptureMs = 120000;
@@ -140,9 +142,9 @@ namespace HSPI_IxneTec
         /// the settings page shows for it. These are the same candidates Find() walks, so what the
         /// page lists is exactly what a capture would use.
         /// </summary>
-        internal static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> KnownBrowsers()
+        internal static List<KeyValuePair<string, string>> KnownBrowsers()
         {
-            var list = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+            var list = new List<KeyValuePair<string, string>>();
             // Blank paths are dropped, and so is a path already in the list, compared without
             // case. The first label for a path is the one kept, so where ProgramFiles and
             // ProgramFiles(x86) name the same folder, each browser appears once.
@@ -151,7 +153,7 @@ namespace HSPI_IxneTec
                 if (string.IsNullOrEmpty(path)) return;
                 foreach (var have in list)
                     if (string.Equals(have.Key, path, StringComparison.OrdinalIgnoreCase)) return;
-                list.Add(new System.Collections.Generic.KeyValuePair<string, string>(path, label));
+                list.Add(new KeyValuePair<string, string>(path, label));
             };
 
             if (IsWindows())
@@ -204,15 +206,15 @@ namespace HSPI_IxneTec
         }
 
         /// <summary>The candidates on disk - what the settings page offers when the user has not overridden the path.</summary>
-        internal static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> InstalledBrowsers()
+        internal static List<KeyValuePair<string, string>> InstalledBrowsers()
         {
-            var have = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+            var have = new List<KeyValuePair<string, string>>();
             // Checked fresh on every call, with no caching, unlike Find.
             foreach (var c in KnownBrowsers()) { try { if (File.Exists(c.Key)) have.Add(c); } catch { } }
             return have;
         }
 
-        private static System.Collections.Generic.IEnumerable<string> Candidates()
+        private static IEnumerable<string> Candidates()
         {
             // The same list, so the page's dropdown and a capture can never disagree about
             // which browsers exist. Microsoft Edge first on Windows.
@@ -337,7 +339,7 @@ namespace HSPI_IxneTec
 
                 // --headless=new is the browser's current headless mode - the same rendering
                 // engine as a real window, which is what a HomeSeer web page needs.
-                var args = new System.Text.StringBuilder();
+                var args = new StringBuilder();
                 args.Append("--headless=new ");
                 args.Append("--disable-gpu ");
                 // HomeSeer runs as root on Linux, and a browser refuses to start as root
@@ -378,7 +380,7 @@ namespace HSPI_IxneTec
                 // Read both streams. Each is a pipe with a fixed buffer, and with nobody
                 // reading, the browser fills it and then blocks. The text is kept too, so
                 // whatever comes out can say why no image was produced.
-                var talk = new System.Text.StringBuilder();
+                var talk = new StringBuilder();
                 // The 6000 check comes before the append, so the text can end one line past it.
                 // Output beyond that is still read and discarded, which keeps both pipes draining.
                 // The two streams arrive on different threads, so each append holds the lock.
@@ -458,7 +460,7 @@ namespace HSPI_IxneTec
             // Noise is matched as a substring ignoring case, so a line is dropped if it mentions
             // any of these anywhere. Kept lines are joined with " / ": "a" and "b" give "a / b".
             string[] noise = { "dbus", "gpu_", "GPU ", "Fontconfig", "libva", "vaapi", "ozone", "sandbox", "DevTools listening", "Vulkan", "gbm", "egl", "GL " };
-            var kept = new System.Collections.Generic.List<string>();
+            var kept = new List<string>();
             foreach (var raw in chatter.Split('\n'))
             {
                 var line = raw.Trim();

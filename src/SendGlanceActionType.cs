@@ -31,7 +31,7 @@ namespace HSPI_IxneTec
         protected override void OnNewAction()
         {
             var profiles = ProfileList();
-            var page = HomeSeer.Jui.Views.PageFactory.CreateEventActionPage(PageId, ActionName)
+            var page = PageFactory.CreateEventActionPage(PageId, ActionName)
                 .WithLabel(PageId + "-g-hint", string.Empty,
                     "Updates the Pushover glance widget (Apple Watch complication). "
                     + "This does not alert - it replaces what the widget shows. "

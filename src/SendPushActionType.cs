@@ -50,7 +50,7 @@ namespace HSPI_IxneTec
                 ? "No IxneTec profiles are configured yet. Open Plugins &rarr; IxneTec &rarr; Config, set up your account, then re-add this action."
                 : "Tick who to notify, then type the message. Priority and sound can be overridden below for this event; leave the priority toggles off and the sound on &ldquo;(the profile's sound)&rdquo; to use the profile's settings from the IxneTec Config page. Devices, emergency retry/expire and the supplementary URL always come from the profile. HomeSeer replacement variables work in the title and message.";
 
-            var page = HomeSeer.Jui.Views.PageFactory.CreateEventActionPage(PageId, ActionName)
+            var page = PageFactory.CreateEventActionPage(PageId, ActionName)
                 .WithLabel(PageId + "-hint", string.Empty, hint);
 
             foreach (var kv in profiles)
