@@ -109,7 +109,7 @@ namespace HSPI_IxneTec
         /// <summary>
         /// Normalize clamps this to 5..300.
         /// </summary>
-        public int EmergencyPollSeconds { get; set; } = 15;
+        public int EmergencyPollSeconds { get; set; } = EmergencyTracker.DefaultIntervalSeconds;
 
         // Group stitching. Empty by default.
         public List<StitchGroup> StitchGroups { get; set; } = new List<StitchGroup>();
@@ -352,7 +352,7 @@ namespace HSPI_IxneTec
                 if (s.ViewportHeight < 200) s.ViewportHeight = 200;
                 if (s.ViewportHeight > 3840) s.ViewportHeight = 3840;
                 if (s.WaitMs < 0) s.WaitMs = 0;
-                if (s.WaitMs > 60000) s.WaitMs = 60000;
+                if (s.WaitMs > PageCapture.MaxWaitMs) s.WaitMs = PageCapture.MaxWaitMs;
                 string baseName = s.Name.Trim(), candidate = baseName; int n = 2;
                 while (imageNames.Contains(candidate)) candidate = baseName + " (" + n++ + ")";
                 s.Name = candidate;
@@ -370,7 +370,7 @@ namespace HSPI_IxneTec
             if (StitchQuality > 95) StitchQuality = 95;
             if (ImageTimeoutSeconds < 3) ImageTimeoutSeconds = 3;
             if (ImageTimeoutSeconds > 120) ImageTimeoutSeconds = 120;
-            if (EmergencyPollSeconds < 5) EmergencyPollSeconds = 5;
+            if (EmergencyPollSeconds < EmergencyTracker.MinIntervalSeconds) EmergencyPollSeconds = EmergencyTracker.MinIntervalSeconds;
             if (EmergencyPollSeconds > 300) EmergencyPollSeconds = 300;
             // An out-of-range port resets to the default rather than clamping; below 1024 is never
             // kept.
